@@ -9,7 +9,7 @@ namespace OdinNeverMisses
     [HarmonyPatch]
     internal static class AimPatches
     {
-        private static int s_solids;
+        private static int s_solidMask;
 
         /// <summary>
         /// Runs after the postfix with that Harmony ID, so the aim set here is the one kept.
@@ -37,8 +37,8 @@ namespace OdinNeverMisses
                 Character mount = sadle != null ? sadle.GetCharacter() : null;
 
                 // Zero marks the mask as not built yet.
-                if (s_solids == 0)
-                    s_solids = LayerMask.GetMask(AimRules.SolidLayers);
+                if (s_solidMask == 0)
+                    s_solidMask = LayerMask.GetMask(AimRules.SolidLayers);
 
                 Transform eye = camera.transform;
 
@@ -48,7 +48,7 @@ namespace OdinNeverMisses
                 // RaycastAll returns hits in no set order; TargetPoint picks the nearest one that
                 // counts.
                 foreach (RaycastHit hit in Physics.RaycastAll(
-                             eye.position, eye.forward, AimRules.RayLength, s_solids))
+                             eye.position, eye.forward, AimRules.RayLength, s_solidMask))
                 {
                     if (!IsSkipped(hit.collider, player, mount))
                         s_distances.Add(hit.distance);
